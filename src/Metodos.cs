@@ -58,8 +58,7 @@ namespace Datos
         public bool MoveFile(string rutaOrigen, string rutaDestino,string idLlamada)
         {
             bool respuesta = false;
-            // The literal yields two backslashes between folder and file name.
-            string archivo = rutaDestino + "\\\\" + idLlamada + ".mp3";
+            string archivo = System.IO.Path.Combine(rutaDestino, idLlamada + ".mp3");
             if (System.IO.Directory.Exists(rutaDestino))
             {
                 if ((System.IO.File.Exists(rutaOrigen) == true))
