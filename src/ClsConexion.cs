@@ -106,14 +106,15 @@ namespace Datos
         private string CadenaConexion(int IdBase)
         {
             string StringConn = "";
+            string Servidor = Environment.GetEnvironmentVariable("DATOS_SERVIDOR") ?? "203.0.113.10";
             switch (IdBase)
             {
                 case 1:
-                    StringConn = "Data Source=203.0.113.10;Initial Catalog=BDD_GENERAL;Persist Security Info=True;User ID=<db-user>;Password=<db-password>";
+                    StringConn = "Data Source=" + Servidor + ";Initial Catalog=BDD_GENERAL;Persist Security Info=True;User ID=<db-user>;Password=<db-password>";
                     break;
                 
                 case 2:
-                    StringConn = "Data Source=203.0.113.10;Initial Catalog=WEB;Persist Security Info=True;User ID=<db-user>;Password=<db-password>";
+                    StringConn = "Data Source=" + Servidor + ";Initial Catalog=WEB;Persist Security Info=True;User ID=<db-user>;Password=<db-password>";
                     break;
             }
             return StringConn;
