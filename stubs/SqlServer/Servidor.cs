@@ -199,14 +199,15 @@ namespace SqlServer
         private static void Enviar(Stream red, byte[] datos)
         {
             int i = 0;
-            for (byte id = 1; i == 0 || i < datos.Length; id++)
+            byte id = 1;
+            do
             {
                 int largo = Math.Min(4088, datos.Length - i);
                 bool fin = i + largo == datos.Length;
-                red.Write(new byte[] { 4, (byte)(fin ? 1 : 0), (byte)((largo + 8) >> 8), (byte)(largo + 8), 0, 0, id, 0 });
+                red.Write(new byte[] { 4, (byte)(fin ? 1 : 0), (byte)((largo + 8) >> 8), (byte)(largo + 8), 0, 0, id++, 0 });
                 red.Write(datos, i, largo);
                 i += largo;
-            }
+            } while (i < datos.Length);
         }
 
         private static byte[] Respuesta(Action<BinaryWriter> escribir)
