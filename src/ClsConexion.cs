@@ -17,21 +17,31 @@ namespace Datos
         private SqlCommand cmd = new SqlCommand();
         /// <summary>
         /// x picks the connection string (1 or 2). If the connection cannot be opened, the
-        /// procedure is silently not run and the task still completes.
+        /// procedure is not run and the task fails with InvalidOperationException.
         /// </summary>
         public async Task Ejecutar(string query, SqlParameter[] parameters, int x)
         {
             if (conectar(x))
             {
-                // Clearing first is required because the command is shared; parameters left from
-                // the previous call would otherwise be sent again.
-                cmd.Parameters.Clear();
-                cmd.Connection = con;
-                cmd.CommandType = CommandType.StoredProcedure;
-                cmd.CommandText = query;
-                cmd.Parameters.AddRange(parameters);
-                await cmd.ExecuteNonQueryAsync();
-                desconectar();
+                try
+                {
+                    // Clearing first is required because the command is shared; parameters left from
+                    // the previous call would otherwise be sent again.
+                    cmd.Parameters.Clear();
+                    cmd.Connection = con;
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    cmd.CommandText = query;
+                    cmd.Parameters.AddRange(parameters);
+                    await cmd.ExecuteNonQueryAsync();
+                }
+                finally
+                {
+                    desconectar();
+                }
+            }
+            else
+            {
+                throw new InvalidOperationException("No se pudo abrir la conexión " + x);
             }
         }
         /// <summary>
@@ -44,17 +54,23 @@ namespace Datos
 
             if (conectar(x))
             {
-                cmd.Parameters.Clear();
-                cmd.Connection = con;
-                cmd.CommandType = CommandType.StoredProcedure;
-                cmd.CommandText = sql;
-                // The reader is disposed before desconectar so the table is fully loaded while the
-                // connection is still open.
-                using (SqlDataReader ad = await cmd.ExecuteReaderAsync())
+                try
                 {
-                    Tabla.Load(ad);
+                    cmd.Parameters.Clear();
+                    cmd.Connection = con;
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    cmd.CommandText = sql;
+                    // The reader is disposed before desconectar so the table is fully loaded while the
+                    // connection is still open.
+                    using (SqlDataReader ad = await cmd.ExecuteReaderAsync())
+                    {
+                        Tabla.Load(ad);
+                    }
                 }
-                desconectar();
+                finally
+                {
+                    desconectar();
+                }
             }
             return Tabla;
         }
@@ -64,16 +80,22 @@ namespace Datos
             DataTable Tabla = new DataTable();
             if (conectar(x))
             {
-                cmd.Parameters.Clear();
-                cmd.Connection = con;
-                cmd.CommandType = CommandType.StoredProcedure;
-                cmd.CommandText = sql;
-                cmd.Parameters.AddRange(parameters);
-                using (SqlDataReader ad = await cmd.ExecuteReaderAsync())
+                try
                 {
-                    Tabla.Load(ad);
+                    cmd.Parameters.Clear();
+                    cmd.Connection = con;
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    cmd.CommandText = sql;
+                    cmd.Parameters.AddRange(parameters);
+                    using (SqlDataReader ad = await cmd.ExecuteReaderAsync())
+                    {
+                        Tabla.Load(ad);
+                    }
                 }
-                desconectar();
+                finally
+                {
+                    desconectar();
+                }
             }
             return Tabla;
         }
@@ -86,16 +108,22 @@ namespace Datos
             DataTable Tabla = new DataTable();
             if (conectar(x))
             {
-                cmd.Parameters.Clear();
-                cmd.Connection = con;
-                cmd.CommandType = CommandType.StoredProcedure;
-                cmd.CommandText = sql;
-                cmd.Parameters.AddRange(parameters);
-                using (SqlDataReader ad = cmd.ExecuteReader())
+                try
                 {
-                    Tabla.Load(ad);
+                    cmd.Parameters.Clear();
+                    cmd.Connection = con;
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    cmd.CommandText = sql;
+                    cmd.Parameters.AddRange(parameters);
+                    using (SqlDataReader ad = cmd.ExecuteReader())
+                    {
+                        Tabla.Load(ad);
+                    }
                 }
-                desconectar();
+                finally
+                {
+                    desconectar();
+                }
             }
             return Tabla;
         }

@@ -1,5 +1,7 @@
 using System;
 using System.Data.SqlClient;
+using System.Linq;
+using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using Datos;
 using Xunit;
@@ -14,6 +16,14 @@ namespace Datos.Tests
         public BaseDatosTests(ServidorFixture servidor)
         {
             this.servidor = servidor;
+        }
+
+        /// <summary>Connections held open to the stand-in; a call that fails must hand its own back.</summary>
+        private static int Abiertas()
+        {
+            int puerto = int.Parse(Environment.GetEnvironmentVariable("DATOS_SERVIDOR").Split(',')[1]);
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                .Count(c => c.RemoteEndPoint.Port == puerto && c.State == TcpState.Established);
         }
 
         [Fact]
@@ -58,7 +68,10 @@ namespace Datos.Tests
                 string id = cargar(json);
                 Assert.Equal(procedimiento, servidor.Sql("SELECT procedimiento FROM Cargas WHERE id = @p0 AND json = @p1", long.Parse(id), json));
             }
+            int abiertas = Abiertas();
             Assert.Null(m.CargaWeb("{"));
+            Assert.Null(m.CargaWeb("{"));
+            Assert.Equal(abiertas, Abiertas());
         }
 
         [Fact]
@@ -73,8 +86,17 @@ namespace Datos.Tests
             var tabla = await cls.TraeDatosConP(Parametros(), "Web.dbo.BuscaGrabaciones", 2);
             Assert.Equal("/g/c.mp3", tabla.Rows[0]["ruta"]);
 
+            int abiertas = Abiertas();
+            for (int i = 0; i < 2; i++)
+            {
+                await Assert.ThrowsAsync<SqlException>(() => cls.Ejecutar("BDD_049.WebService.CompraAuto", new[] { new SqlParameter("@json", "{") }, 1));
+                await Assert.ThrowsAsync<SqlException>(() => cls.TraeDatosSinP("NoExiste", 1));
+                await Assert.ThrowsAsync<SqlException>(() => cls.TraeDatosConP(Parametros(), "NoExiste", 1));
+            }
+            Assert.Equal(abiertas, Abiertas());
+
             Assert.Empty((await cls.TraeDatosConP(Parametros(), "Web.dbo.BuscaGrabaciones", 3)).Rows);
-            await cls.Ejecutar("BDD_049.WebService.CompraAuto", new[] { new SqlParameter("@json", "{\"ejecutar\":3}") }, 3);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => cls.Ejecutar("BDD_049.WebService.CompraAuto", new[] { new SqlParameter("@json", "{\"ejecutar\":3}") }, 3));
             Assert.Equal(0L, servidor.Sql("SELECT count(*) FROM Cargas WHERE json = '{\"ejecutar\":3}'"));
         }
     }
