@@ -62,9 +62,9 @@ namespace Datos
                     cmd.CommandText = sql;
                     // The reader is disposed before desconectar so the table is fully loaded while the
                     // connection is still open.
-                    using (SqlDataReader ad = await cmd.ExecuteReaderAsync())
+                    using (SqlDataReader lector = await cmd.ExecuteReaderAsync())
                     {
-                        Tabla.Load(ad);
+                        Tabla.Load(lector);
                     }
                 }
                 finally
@@ -87,9 +87,9 @@ namespace Datos
                     cmd.CommandType = CommandType.StoredProcedure;
                     cmd.CommandText = sql;
                     cmd.Parameters.AddRange(parameters);
-                    using (SqlDataReader ad = await cmd.ExecuteReaderAsync())
+                    using (SqlDataReader lector = await cmd.ExecuteReaderAsync())
                     {
-                        Tabla.Load(ad);
+                        Tabla.Load(lector);
                     }
                 }
                 finally
@@ -115,9 +115,9 @@ namespace Datos
                     cmd.CommandType = CommandType.StoredProcedure;
                     cmd.CommandText = sql;
                     cmd.Parameters.AddRange(parameters);
-                    using (SqlDataReader ad = cmd.ExecuteReader())
+                    using (SqlDataReader lector = cmd.ExecuteReader())
                     {
-                        Tabla.Load(ad);
+                        Tabla.Load(lector);
                     }
                 }
                 finally
