@@ -19,7 +19,7 @@ namespace Datos
                 var dt1 = await cls.TraeDatosSinP(sql,1);
                 // Indexing row 0 throws on an empty result, so an empty report reaches the caller
                 // as null rather than an empty table.
-                DataRow dr = dt1.Rows[0];
+                _ = dt1.Rows[0];
                 return dt1;
             }
             catch (Exception )
@@ -42,7 +42,7 @@ namespace Datos
             try
             {
                 var dt1 = await cls.TraeDatosConP(param, sql, 1);
-                DataRow dr = dt1.Rows[0];
+                _ = dt1.Rows[0];
                 return dt1;
             }
             catch (Exception)
